@@ -1,5 +1,3 @@
-using CyriLix.Core.Models;
-
 namespace CyriLix.Client;
 
 /// <summary>Available ringtones plus which one the user has set as default.</summary>

@@ -1,5 +1,3 @@
-using CyriLix.Core.Models;
-
 namespace CyriLix.Client;
 
 /// <summary>

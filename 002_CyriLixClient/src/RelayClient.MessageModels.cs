@@ -1,5 +1,3 @@
-using CyriLix.Core.Models;
-
 namespace CyriLix.Client;
 
 /// <summary>A single chat message delivered to us by the server.</summary>
