@@ -1,0 +1,83 @@
+// Part of the relay stand-in (see Program.cs): the relay's whole state, in memory only.
+using System.Security.Cryptography;
+using CyriLix.Client;
+
+namespace RelayStub;
+
+public sealed record Mail(string To, string Subject, string Body);
+
+public sealed class Account
+{
+    public required string Id { get; init; }
+    public required string Email { get; init; }
+    public required string DisplayName { get; set; }
+    public required byte[] Salt { get; init; }
+    public required byte[] PasswordHash { get; init; }
+    public bool EmailConfirmed { get; set; }
+    public string? Code { get; set; }
+    public DateTime MemberSince { get; } = DateTime.UtcNow;
+}
+
+/// <summary>Every table of the relay. Readers and writers hold <see cref="Sync"/>.</summary>
+public sealed class RelayState(TimeSpan accessTokenLifetime)
+{
+    public object Sync { get; } = new();
+    public List<Mail> Outbox { get; } = new();
+    public Dictionary<string, Account> Accounts { get; } = new();
+    public Dictionary<string, (string UserId, DateTime ExpiresAt)> AccessTokens { get; } = new();
+    public Dictionary<string, string> RefreshTokens { get; } = new();
+
+    public Account? ByEmail(string email) =>
+        Accounts.Values.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+
+    public string? UserForAccessToken(string token)
+    {
+        lock (Sync)
+            return AccessTokens.TryGetValue(token, out var t) && t.ExpiresAt > DateTime.UtcNow ? t.UserId : null;
+    }
+
+    public RefreshResult IssueTokens(string userId)
+    {
+        var access = NewToken();
+        var refresh = NewToken();
+        var expires = DateTime.UtcNow + accessTokenLifetime;
+        AccessTokens[access] = (userId, expires);
+        RefreshTokens[refresh] = userId;
+        return new RefreshResult(access, refresh, expires);
+    }
+
+    public LoginResult SignIn(Account a)
+    {
+        var t = IssueTokens(a.Id);
+        return new LoginResult(t.Token, t.RefreshToken, t.AccessExpiresAtUtc, a.Id, a.DisplayName, a.Email, a.EmailConfirmed);
+    }
+
+    /// <summary>The user, their tokens, devices and memberships go.</summary>
+    public void DeleteAccount(string userId)
+    {
+        Accounts.Remove(userId);
+        foreach (var t in AccessTokens.Where(t => t.Value.UserId == userId).ToList()) AccessTokens.Remove(t.Key);
+        foreach (var t in RefreshTokens.Where(t => t.Value == userId).ToList()) RefreshTokens.Remove(t.Key);
+    }
+
+    /// <summary>Mail is not sent: it is printed and kept in the outbox.</summary>
+    public void Send(string to, string subject, string body)
+    {
+        Outbox.Add(new Mail(to, subject, body));
+        Console.WriteLine($"[mail] to {to}: {subject}\n{body}");
+    }
+
+    /// <summary>A snapshot of the mail sent to one address, oldest first.</summary>
+    public List<Mail> MailTo(string email)
+    {
+        lock (Sync) return Outbox.Where(m => string.Equals(m.To, email, StringComparison.OrdinalIgnoreCase)).ToList();
+    }
+
+    public static string NewToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
+
+    public static string Base64Url(byte[] bytes) =>
+        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    public static byte[] Hash(string password, byte[] salt) =>
+        Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
+}

@@ -1,0 +1,50 @@
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using RelayStub;
+
+namespace CyriLix.Client.Tests;
+
+/// <summary>The relay stand-in, started in-process on a free loopback port for one test.</summary>
+public sealed class RelayHost : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+    private int _users;
+
+    private RelayHost(WebApplication app)
+    {
+        _app = app;
+        State = (RelayState)app.Services.GetService(typeof(RelayState))!;
+        Options = new RelayClientOptions { ServerUrl = app.Urls.First() };
+    }
+
+    public RelayState State { get; }
+    public RelayClientOptions Options { get; }
+
+    public static async Task<RelayHost> StartAsync(params string[] settings)
+    {
+        var app = RelayServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. settings]);
+        await app.StartAsync();
+        return new RelayHost(app);
+    }
+
+    /// <summary>The code of the latest confirmation mail to that address.</summary>
+    public string LastCode(string email) =>
+        Regex.Match(State.MailTo(email).Last(m => m.Subject.Contains("code")).Body, @"\d{6}").Value;
+
+    /// <summary>A new account, confirmed and signed in, as SignUpPage and VerifyEmailPage leave it.</summary>
+    public async Task<RelayApiClient> NewUserAsync(string name)
+    {
+        var api = new RelayApiClient(Options);
+        var email = $"{name.ToLowerInvariant()}{Interlocked.Increment(ref _users)}@example.test";
+        var (result, error) = await api.RegisterAsync(email, "password1", name);
+        Assert.True(result is not null, error);
+        Assert.Null(await api.ConfirmEmailAsync(LastCode(email)));
+        return api;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+    }
+}
