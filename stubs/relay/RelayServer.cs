@@ -20,6 +20,7 @@ public static class RelayServer
         var builder = WebApplication.CreateBuilder(args);
         var seconds = builder.Configuration.GetValue("AccessTokenSeconds", 900);
         builder.Services.AddSingleton(new RelayState(TimeSpan.FromSeconds(seconds)));
+        builder.Services.AddSignalR();
 
         var app = builder.Build();
         var state = app.Services.GetRequiredService<RelayState>();
@@ -42,6 +43,8 @@ public static class RelayServer
         });
 
         AccountApi.Map(app);
+        ConversationApi.Map(app);
+        app.MapHub<MessagesHub>("/hubs/messages");
         return app;
     }
 

@@ -16,6 +16,7 @@ public sealed class Account
     public bool EmailConfirmed { get; set; }
     public string? Code { get; set; }
     public DateTime MemberSince { get; } = DateTime.UtcNow;
+    public DateTime? LastSeenAtUtc { get; set; }
 }
 
 /// <summary>Every table of the relay. Readers and writers hold <see cref="Sync"/>.</summary>
@@ -26,6 +27,26 @@ public sealed class RelayState(TimeSpan accessTokenLifetime)
     public Dictionary<string, Account> Accounts { get; } = new();
     public Dictionary<string, (string UserId, DateTime ExpiresAt)> AccessTokens { get; } = new();
     public Dictionary<string, string> RefreshTokens { get; } = new();
+    public Dictionary<long, Conversation> Conversations { get; } = new();
+    public Dictionary<long, Message> Messages { get; } = new();
+    /// <summary>Open hub connections by user id.</summary>
+    public Dictionary<string, HashSet<string>> Connections { get; } = new();
+    private long _nextId;
+
+    public long NextId() => ++_nextId;
+
+    public string NameOf(string userId) => Accounts.TryGetValue(userId, out var a) ? a.DisplayName : "Deleted user";
+
+    /// <summary>The users who share a conversation with this one.</summary>
+    public HashSet<string> Partners(string userId) => Conversations.Values
+        .Where(c => c.Members.ContainsKey(userId)).SelectMany(c => c.Members.Keys).Where(u => u != userId).ToHashSet();
+
+    /// <summary>The conversation when the user is a member of it, else null.</summary>
+    public Conversation? MemberOf(long conversationId, string userId) =>
+        Conversations.TryGetValue(conversationId, out var c) && c.Members.ContainsKey(userId) ? c : null;
+
+    public PresenceInfo Presence(string userId) => new(userId, Connections.ContainsKey(userId),
+        Accounts.TryGetValue(userId, out var a) ? a.LastSeenAtUtc : null);
 
     public Account? ByEmail(string email) =>
         Accounts.Values.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
@@ -58,6 +79,7 @@ public sealed class RelayState(TimeSpan accessTokenLifetime)
         Accounts.Remove(userId);
         foreach (var t in AccessTokens.Where(t => t.Value.UserId == userId).ToList()) AccessTokens.Remove(t.Key);
         foreach (var t in RefreshTokens.Where(t => t.Value == userId).ToList()) RefreshTokens.Remove(t.Key);
+        foreach (var c in Conversations.Values) c.Members.Remove(userId);
     }
 
     /// <summary>Mail is not sent: it is printed and kept in the outbox.</summary>

@@ -42,6 +42,22 @@ public sealed class RelayHost : IAsyncDisposable
         return api;
     }
 
+    /// <summary>A started hub client for that user, as MainWindow and SignUpPage start it.</summary>
+    public async Task<RelayChatClient> ConnectAsync(RelayApiClient api)
+    {
+        var chat = new RelayChatClient(Options, api.Token!);
+        await chat.StartAsync();
+        return chat;
+    }
+
+    /// <summary>The next event that matches, subscribed through <paramref name="on"/>; fails after 10 s.</summary>
+    public static Task<T> Next<T>(Action<Action<T>> on, Func<T, bool>? where = null)
+    {
+        var got = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        on(e => { if (where?.Invoke(e) ?? true) got.TrySetResult(e); });
+        return got.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
