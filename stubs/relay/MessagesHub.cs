@@ -71,6 +71,39 @@ public sealed class MessagesHub(RelayState state) : Hub
         await Clients.Users(members).SendAsync("read", new { conversationId, userId = Me });
     }
 
+    public async Task RingConversation(long conversationId, bool video)
+    {
+        IncomingCall call;
+        List<string> connections;
+        lock (state.Sync)
+        {
+            if (state.MemberOf(conversationId, Me) is not { } c) throw new HubException("You're not a member of that conversation.");
+            call = new IncomingCall(c.Id, Me, state.NameOf(Me), video, c.Kind, c.Kind == "Direct" ? state.NameOf(Me) : c.Title);
+            connections = c.Members.Keys.SelectMany(u => state.Connections.GetValueOrDefault(u) ?? [])
+                .Where(id => id != Context.ConnectionId).ToList();
+        }
+        await Clients.Clients(connections).SendAsync("incomingCall", call);
+    }
+
+    public Task DeclineCall(long conversationId) =>
+        ToOtherMembers(conversationId, "callDeclined", () => new CallDeclined(state.NameOf(Me)));
+
+    public Task CancelCall(long conversationId) =>
+        ToOtherMembers(conversationId, "callCancelled", () => new CallCancelled(conversationId));
+
+    private async Task ToOtherMembers(long conversationId, string name, Func<object> payload)
+    {
+        object sent;
+        List<string> others;
+        lock (state.Sync)
+        {
+            if (state.MemberOf(conversationId, Me) is not { } c) throw new HubException("You're not a member of that conversation.");
+            others = c.Members.Keys.Where(u => u != Me).ToList();
+            sent = payload();
+        }
+        await Clients.Users(others).SendAsync(name, sent);
+    }
+
     public Task EditMessage(long messageId, string body) => ChangeOwn(messageId, m =>
     {
         if (string.IsNullOrWhiteSpace(body)) return null;

@@ -44,6 +44,10 @@ public static class RelayServer
 
         AccountApi.Map(app);
         ConversationApi.Map(app);
+        ProfileApi.Map(app);
+        InviteApi.Map(app);
+        RingtoneApi.Map(app);
+        CallApi.Map(app);
         app.MapHub<MessagesHub>("/hubs/messages");
         return app;
     }

@@ -17,6 +17,15 @@ public sealed class Account
     public string? Code { get; set; }
     public DateTime MemberSince { get; } = DateTime.UtcNow;
     public DateTime? LastSeenAtUtc { get; set; }
+    public string Headline { get; set; } = "";
+    public string Bio { get; set; } = "";
+    public string Company { get; set; } = "";
+    public string Location { get; set; } = "";
+    public string Website { get; set; } = "";
+    public byte[]? Avatar { get; set; }
+    public string? AvatarType { get; set; }
+    public DateTime? AvatarUpdatedAt { get; set; }
+    public string DefaultRingtone { get; set; } = "builtin:classic";
 }
 
 /// <summary>Every table of the relay. Readers and writers hold <see cref="Sync"/>.</summary>
@@ -29,6 +38,7 @@ public sealed class RelayState(TimeSpan accessTokenLifetime)
     public Dictionary<string, string> RefreshTokens { get; } = new();
     public Dictionary<long, Conversation> Conversations { get; } = new();
     public Dictionary<long, Message> Messages { get; } = new();
+    public Dictionary<long, Invite> Invites { get; } = new();
     /// <summary>Open hub connections by user id.</summary>
     public Dictionary<string, HashSet<string>> Connections { get; } = new();
     private long _nextId;

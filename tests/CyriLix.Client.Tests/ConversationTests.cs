@@ -130,17 +130,16 @@ public class ConversationTests
         await using var _ = relay;
         Assert.True((await a.GetPresenceAsync(b.UserId!))!.IsOnline);
 
-        var gone = Next<PresenceInfo>(h => chatA.Presence += h, p => p.UserId == b.UserId);
+        var gone = Next<PresenceInfo>(h => chatA.Presence += h, p => p.UserId == b.UserId && !p.IsOnline);
         await chatB.DisposeAsync();
         var p = await gone;
-        Assert.False(p.IsOnline);
         Assert.NotNull(p.LastSeenAtUtc);
         var read = await a.GetPresenceAsync(b.UserId!);
         Assert.Equal((false, p.LastSeenAtUtc), (read!.IsOnline, read.LastSeenAtUtc));
 
-        var back = Next<PresenceInfo>(h => chatA.Presence += h, p => p.UserId == b.UserId);
+        var back = Next<PresenceInfo>(h => chatA.Presence += h, p => p.UserId == b.UserId && p.IsOnline);
         await relay.ConnectAsync(b);
-        Assert.True((await back).IsOnline);
+        await back;
     }
 
     [Fact]
