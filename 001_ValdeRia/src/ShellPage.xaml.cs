@@ -21,6 +21,7 @@ public sealed partial class ShellPage : Page
     private long _pendingIncomingConversationId;
     private const string ServerEncryptedPreview = "🔒 Encrypted message";
     private string? _activeOtherUserId;
+    private readonly HashSet<long> _rekeyRequested = new();
 
     public ShellPage()
     {
@@ -587,6 +588,9 @@ public sealed partial class ShellPage : Page
 
     private void MaybeRequestRekey(long conversationId)
     {
+        // Asked once per conversation; another member's device answers with a re-keyed history.
+        if (AppState.Chat is not { } chat || !_rekeyRequested.Add(conversationId)) return;
+        _ = chat.RequestRekeyAsync(conversationId, AppState.Signal.DeviceId());
     }
 
     private void OnCallDeclinedNotice(CallDeclined c) => DispatcherQueue.TryEnqueue(async () =>
@@ -641,6 +645,9 @@ public sealed partial class ShellPage : Page
 
     private void OnRekeyRequested(RekeyRequested r)
     {
+        // A request from this very device is ignored; any other device gets this conversation's history.
+        if (r.FromUserId == AppState.Api.UserId && r.FromDeviceId == AppState.Signal.DeviceId()) return;
+        _ = AppState.Signal.RekeyToDeviceAsync(r.ConversationId, r.FromUserId, r.FromDeviceId);
     }
 
     private void OnCallCancelled(CallCancelled c)

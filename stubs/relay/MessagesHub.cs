@@ -91,6 +91,9 @@ public sealed class MessagesHub(RelayState state) : Hub
     public Task CancelCall(long conversationId) =>
         ToOtherMembers(conversationId, "callCancelled", () => new CallCancelled(conversationId));
 
+    public Task RequestRekey(long conversationId, string fromDeviceId) =>
+        ToOtherMembers(conversationId, "rekeyRequested", () => new RekeyRequested(conversationId, Me, fromDeviceId));
+
     private async Task ToOtherMembers(long conversationId, string name, Func<object> payload)
     {
         object sent;

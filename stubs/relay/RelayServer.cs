@@ -48,6 +48,7 @@ public static class RelayServer
         InviteApi.Map(app);
         RingtoneApi.Map(app);
         CallApi.Map(app);
+        KeyApi.Map(app);
         app.MapHub<MessagesHub>("/hubs/messages");
         return app;
     }

@@ -26,6 +26,7 @@ public sealed class Account
     public string? AvatarType { get; set; }
     public DateTime? AvatarUpdatedAt { get; set; }
     public string DefaultRingtone { get; set; } = "builtin:classic";
+    public Dictionary<string, Device> Devices { get; } = new();
 }
 
 /// <summary>Every table of the relay. Readers and writers hold <see cref="Sync"/>.</summary>

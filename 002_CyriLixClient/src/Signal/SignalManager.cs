@@ -231,6 +231,41 @@ public sealed class SignalManager : IDisposable
         finally { _gate.Release(); }
     }
 
+    /// <summary>
+    /// Re-key on request. Another device that could not read a conversation asked for it: re-encrypt the
+    /// readable cached history of that conversation for the asking device and post it to the relay's
+    /// rekey-backfill endpoint. Best-effort, like <see cref="BackfillToDeviceAsync"/>: only text messages, at
+    /// most <c>RekeyMax</c>.
+    /// </summary>
+    public async Task RekeyToDeviceAsync(long conversationId, string userId, string deviceId, CancellationToken ct = default)
+    {
+        var myUserId = _api.UserId;
+        if (string.IsNullOrEmpty(myUserId)) return;
+        if (userId == myUserId && deviceId == _store.DeviceId()) return;
+        var cache = Cache;
+        if (cache is null) return;
+
+        await _gate.WaitAsync(ct);
+        try
+        {
+            Bind(myUserId);
+
+            DeviceBundle device;
+            try { device = (await _api.GetKeyBundlesAsync(userId, ct))?.Devices.FirstOrDefault(d => d.DeviceId == deviceId); }
+            catch { return; }
+            if (device is null) return;
+
+            var usable = cache.LoadMessages(conversationId, RekeyMax).Where(Usable).ToList();
+            if (usable.Count == 0) return;
+
+            var tagged = EncryptHistory(userId + ":" + deviceId, JsonSerializer.Serialize(device, Json), usable);
+            if (tagged.Count == 0) return;
+            try { await _api.RekeyBackfillAsync(new RekeyBackfillRequest(userId, deviceId, tagged), ct); } catch { /* best-effort */ }
+        }
+        catch (Exception) { /* swallow — a re-key is retried when the device asks again */ }
+        finally { _gate.Release(); }
+    }
+
     private List<BackfillEnvelope> EncryptHistory(string addr, string bundleJson, List<ChatMessage> msgs)
     {
         var now = NowMs();
