@@ -56,6 +56,14 @@ public static class AutoStartManager
         }
     }
 
+    /// <summary>
+    /// True when the process was started with <see cref="MinimizedArg"/>, the flag that Enable writes
+    /// into the Run key. The match ignores case and checks every argument, including the executable
+    /// path.
+    /// </summary>
+    public static bool IsStartupLaunch() =>
+        Environment.GetCommandLineArgs().Any(a => string.Equals(a, MinimizedArg, StringComparison.OrdinalIgnoreCase));
+
     public static void SetEnabled(bool enabled)
     {
         if (enabled)
@@ -116,9 +124,7 @@ public partial class App : Application
         // launch made while the event is being created may find nothing to signal.
         _showWindowEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowWindowEventName);
 
-        var argsList = Environment.GetCommandLineArgs();
-        // The match ignores case and checks every argument, including the executable path.
-        StartMinimized = argsList.Any(a => string.Equals(a, "--minimized", StringComparison.OrdinalIgnoreCase));
+        StartMinimized = AutoStartManager.IsStartupLaunch();
     }
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
@@ -142,12 +148,10 @@ public partial class App : Application
             listener.Start();
         }
 
-        if (!StartMinimized)
-        {
-            _window.Activate();
-            return;
-        }
-
-        (_window as MainWindow)?.HideToTrayOnStartup();
+        // A logon launch still activates the window first, so it and the tray icon exist before it
+        // is hidden to the tray.
+        _window.Activate();
+        if (StartMinimized)
+            (_window as MainWindow)?.HideToTrayOnStartup();
     }
 }

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         args.Cancel = true;
         // The close is cancelled and the window is hidden, so the process and its chat connection
         // keep running.
-        H.NotifyIcon.WindowExtensions.Hide(this, persistTaskbarState: true);
+        H.NotifyIcon.WindowExtensions.Hide(this);
     }
 
     /// <summary>Bound from XAML (<c>LeftClickCommand="{x:Bind ShowWindowCommand}"</c>)
@@ -117,14 +117,14 @@ public sealed partial class MainWindow : Window
 
     public void ShowFromTray()
     {
-        H.NotifyIcon.WindowExtensions.Show(this, persistTaskbarState: true);
+        H.NotifyIcon.WindowExtensions.Show(this);
         Activate();
     }
 
     /// <summary>Called from App.OnLaunched when the process was started by the
     /// Run key — keeps the login screen out of the user's face on logon.</summary>
     public void HideToTrayOnStartup() =>
-        H.NotifyIcon.WindowExtensions.Hide(this, persistTaskbarState: true);
+        H.NotifyIcon.WindowExtensions.Hide(this);
 
     private void TrayOpen_Click(object sender, RoutedEventArgs e) => ShowFromTray();
 

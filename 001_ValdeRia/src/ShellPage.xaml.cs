@@ -166,7 +166,7 @@ public sealed partial class ShellPage : Page
         if (nm.Length == 0) return;
         var selected = contactList.SelectedItems.OfType<Microsoft.UI.Xaml.Controls.ListViewItem>()
             .Select(x => (string)x.Tag!).ToArray();
-        long? id = await AppState.Api.CreateGroupAsync(nm, selected, kind: "PrivateGroup", membership: "InviteOnly");
+        long? id = await AppState.Api.CreateGroupAsync(nm, selected, kind: "PrivateGroup", joinPolicy: "InviteOnly");
         if (id is long cid)
         {
             await RefreshConversationsAsync();

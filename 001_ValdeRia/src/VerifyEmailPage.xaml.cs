@@ -1,4 +1,5 @@
 using System;
+using CyriLix.Client;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -53,7 +54,11 @@ public sealed partial class VerifyEmailPage : Page
                 return;
             }
 
-            // Confirmed; carry on into the app with the existing session.
+            // Confirmed; carry on into the app with the existing session, with the chat client
+            // started and the cache opened as SignUpPage does.
+            AppState.Chat = new RelayChatClient(AppState.Options, AppState.Api.Token!);
+            await AppState.Chat.StartAsync();
+            AppState.OpenCacheFor(AppState.Api.UserId!);
             Frame.Navigate(typeof(ShellPage));
         }
         catch (Exception ex)
