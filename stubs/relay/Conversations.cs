@@ -92,24 +92,22 @@ public static class ConversationApi
             }
         });
 
-        app.MapPost("/api/conversations/{id:long}/messages", async (HttpContext ctx, long id, SendBody b) =>
+        // The REST sends: the same effect as the hub's SendMessage.
+        async Task<IResult> Send(HttpContext ctx, long id, string? body, byte[]? photo = null, string? photoType = null)
         {
-            var (sent, status, error) = Post(state, ctx.Me(), id, b.Body);
+            var (sent, status, error) = Post(state, ctx.Me(), id, body, photo, photoType);
             if (sent is null) return RelayServer.Error(status, error!);
             await hub.Clients.Users(sent.Value.To).SendAsync("message", sent.Value.Message);
             return Results.Ok();
-        });
+        }
+
+        app.MapPost("/api/conversations/{id:long}/messages", (HttpContext ctx, long id, SendBody b) => Send(ctx, id, b.Body));
 
         app.MapPost("/api/conversations/{id:long}/messages/photo", async (HttpContext ctx, long id) =>
         {
-            var form = await ctx.Request.ReadFormAsync();
-            if (form.Files["photo"] is not { Length: > 0 } file) return RelayServer.Error(400, "Attach a photo.");
-            using var bytes = new MemoryStream();
-            await file.CopyToAsync(bytes);
-            var (sent, status, error) = Post(state, ctx.Me(), id, form["body"].ToString(), bytes.ToArray(), file.ContentType);
-            if (sent is null) return RelayServer.Error(status, error!);
-            await hub.Clients.Users(sent.Value.To).SendAsync("message", sent.Value.Message);
-            return Results.Ok();
+            var (form, photo, type) = await ctx.Request.ReadPhotoAsync();
+            if (photo is null) return RelayServer.Error(400, "Attach a photo.");
+            return await Send(ctx, id, form["body"].ToString(), photo, type);
         });
 
         app.MapGet("/media/message/{id:long}/photo", (HttpContext ctx, long id) =>

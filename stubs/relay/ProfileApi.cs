@@ -40,14 +40,12 @@ public static class ProfileApi
 
         app.MapPost("/api/profile/photo", async (HttpContext ctx) =>
         {
-            var form = await ctx.Request.ReadFormAsync();
-            if (form.Files["photo"] is not { Length: > 0 } file) return RelayServer.Error(400, "Attach a photo.");
-            using var bytes = new MemoryStream();
-            await file.CopyToAsync(bytes);
+            var (_, photo, type) = await ctx.Request.ReadPhotoAsync();
+            if (photo is null) return RelayServer.Error(400, "Attach a photo.");
             lock (state.Sync)
             {
                 var a = state.Accounts[ctx.Me()];
-                (a.Avatar, a.AvatarType, a.AvatarUpdatedAt) = (bytes.ToArray(), file.ContentType, DateTime.UtcNow);
+                (a.Avatar, a.AvatarType, a.AvatarUpdatedAt) = (photo, type, DateTime.UtcNow);
             }
             return Results.NoContent();
         });

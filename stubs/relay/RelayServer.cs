@@ -56,6 +56,16 @@ public static class RelayServer
     /// <summary>The signed-in caller's user id, set by the token check.</summary>
     public static string Me(this HttpContext ctx) => ctx.User.FindFirstValue(ClaimTypes.NameIdentifier)!;
 
+    /// <summary>A multipart form with its "photo" file part; the bytes are null when that part is missing or empty.</summary>
+    public static async Task<(IFormCollection Form, byte[]? Photo, string? ContentType)> ReadPhotoAsync(this HttpRequest request)
+    {
+        var form = await request.ReadFormAsync();
+        if (form.Files["photo"] is not { Length: > 0 } file) return (form, null, null);
+        using var bytes = new MemoryStream();
+        await file.CopyToAsync(bytes);
+        return (form, bytes.ToArray(), file.ContentType);
+    }
+
     /// <summary>The error shape the client shows: { "error": "…" }.</summary>
     public static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 }
