@@ -5,14 +5,16 @@ namespace CyriLix.Client;
 
 /// <summary>
 /// Puts the current access token on every request as Bearer, and on a 401 for a request that
-/// carried one renews it once through the refresh delegate and resends. auth/ requests are never
-/// renewed, so a rejected refresh can't recurse; parallel 401s share one refresh.
+/// carried one renews it once through the refresh delegate and resends. The token calls themselves
+/// (auth/login, register, refresh, revoke) are never renewed, so a rejected refresh can't recurse;
+/// parallel 401s share one refresh.
 /// </summary>
 public sealed class AuthRefreshHandler : DelegatingHandler
 {
     private readonly Func<string?> _token;
     private readonly Func<CancellationToken, Task<bool>> _refresh;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private static readonly string[] TokenCalls = ["/auth/login", "/auth/register", "/auth/refresh", "/auth/revoke"];
 
     public AuthRefreshHandler(Func<string?> token, Func<CancellationToken, Task<bool>> refresh)
     {
@@ -26,7 +28,7 @@ public sealed class AuthRefreshHandler : DelegatingHandler
         if (!string.IsNullOrEmpty(sent)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sent);
         var resp = await base.SendAsync(request, ct);
         if (resp.StatusCode != HttpStatusCode.Unauthorized || string.IsNullOrEmpty(sent)
-            || request.RequestUri?.AbsolutePath.Contains("/auth/", StringComparison.Ordinal) == true)
+            || TokenCalls.Any(p => request.RequestUri?.AbsolutePath.EndsWith(p, StringComparison.Ordinal) == true))
             return resp;
 
         await _refreshGate.WaitAsync(ct);

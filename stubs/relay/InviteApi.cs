@@ -90,7 +90,11 @@ public static class InviteApi
 
                 var direct = state.Conversations.Values.FirstOrDefault(c => c.Kind == "Direct"
                     && c.Members.Count == 2 && c.Members.ContainsKey(me.Id) && c.Members.ContainsKey(i.FromUserId));
-                if (direct is not null) return Results.Json(new RedeemInviteResult(direct.Id, i.FromUserId, state.NameOf(i.FromUserId), true));
+                if (direct is not null)
+                {
+                    i.UseCount++;
+                    return Results.Json(new RedeemInviteResult(direct.Id, i.FromUserId, state.NameOf(i.FromUserId), true));
+                }
                 if (!i.IsRedeemable) return RelayServer.Error(400, "That invitation has been used.");
 
                 direct = new Conversation { Id = state.NextId(), Kind = "Direct" };

@@ -5,7 +5,7 @@ public class AccountTests
     [Fact]
     public async Task CreateAccountConfirmsWithTheMailedCodeAndCanAskForANewOne()
     {
-        await using var relay = await RelayHost.StartAsync();
+        await using var relay = await RelayHost.StartAsync("--AccessTokenSeconds=1");
         var api = new RelayApiClient(relay.Options);
 
         var (result, error) = await api.RegisterAsync("ada@example.test", "password1", "Ada");
@@ -21,6 +21,7 @@ public class AccountTests
         var second = relay.LastCode("ada@example.test");
         Assert.Equal(2, relay.State.MailTo("ada@example.test").Count);
         if (second != first) Assert.NotNull(await api.ConfirmEmailAsync(first));
+        await Task.Delay(1500);
         Assert.Null(await api.ConfirmEmailAsync(second));
         Assert.True((await api.GetMeAsync())!.EmailConfirmed);
 

@@ -63,13 +63,14 @@ public class ProfileAndInviteTests
         var pending = Assert.Single((await b.GetPendingAsync())!.Invites);
         Assert.Equal((mailed.InviteId, "Ann", "hi Ben"), (pending.InviteId, pending.FromDisplayName, pending.Note));
 
-        var (accepted, _) = await b.AcceptInviteAsync(pending.InviteId);
+        var (accepted, _) = await b.AcceptInviteAsync(link.InviteId);
         Assert.Equal((a.UserId, "Ann", false), (accepted!.OtherUserId, accepted.OtherDisplayName, accepted.AlreadyConnected));
         var direct = Assert.Single((await a.GetConversationsAsync())!);
         Assert.Equal((accepted.ConversationId, "Direct", "Ben", b.UserId), (direct.ConversationId, direct.Kind, direct.Title, direct.OtherUserId));
         Assert.Equal("Ann", (await b.GetConversationsAsync())![0].Title);
         Assert.True((await b.AcceptInviteAsync(pending.InviteId)).Result!.AlreadyConnected);
         Assert.Empty((await b.GetPendingAsync())!.Invites);
+        Assert.False((await a.GetInvitesAsync()).Single(i => i.Id == mailed.InviteId).IsRedeemable);
     }
 
     [Fact]
