@@ -20,9 +20,10 @@ public sealed partial class MainWindow : Window
 
     public MainWindow()
     {
-        // The command is assigned before InitializeComponent so the tray icon's x:Bind finds it
+        // The commands are assigned before InitializeComponent so the tray icon's x:Bind finds them
         // already set.
         ShowWindowCommand = new RelayCommand(ShowFromTray);
+        QuitCommand = new RelayCommand(Quit);
         InitializeComponent();
 
         ExtendsContentIntoTitleBar = true;
@@ -51,14 +52,11 @@ public sealed partial class MainWindow : Window
         if (TokenStore.Load() is { } saved)
         {
             AppState.Api.SetToken(saved.Token, saved.UserId, saved.RefreshToken);
-            AppState.Chat = new RelayChatClient(AppState.Options, saved.Token);
-            _ = AppState.Chat.StartAsync();
-            AppState.OpenCacheFor(saved.UserId);
             // These are kept so each token refresh rewrites the saved record with the same profile
             // fields.
             _savedDisplayName = saved.DisplayName;
             _savedEmail = saved.Email;
-            RootFrame.Navigate(typeof(ShellPage));
+            _ = ResumeSessionAsync(saved.UserId);
         }
         else
         {
@@ -68,6 +66,18 @@ public sealed partial class MainWindow : Window
 
     private string? _savedDisplayName;
     private string? _savedEmail;
+
+    /// <summary>The hub client keeps its token for life, so one REST call first renews a saved
+    /// token that has run out. A refused renewal raises SessionExpired, which shows LoginPage.</summary>
+    private async Task ResumeSessionAsync(string userId)
+    {
+        try { await AppState.Api.GetMeAsync(); } catch { /* offline: the shell still opens */ }
+        if (!AppState.Api.IsAuthenticated) return;
+        AppState.Chat = new RelayChatClient(AppState.Options, AppState.Api.Token!);
+        _ = AppState.Chat.StartAsync();
+        AppState.OpenCacheFor(userId);
+        RootFrame.Navigate(typeof(ShellPage));
+    }
 
     private void OnTokensRefreshed(string token, string refreshToken)
     {
@@ -81,9 +91,10 @@ public sealed partial class MainWindow : Window
     {
         // SessionExpired may be raised off the UI thread. Clearing state and navigating are
         // marshalled to the window's dispatcher.
-        DispatcherQueue.TryEnqueue(() =>
+        DispatcherQueue.TryEnqueue(async () =>
         {
             TokenStore.Clear();
+            if (AppState.Chat is { } chat) await chat.DisposeAsync();
             AppState.Chat = null;
             RootFrame.Navigate(typeof(LoginPage));
         });
@@ -96,6 +107,7 @@ public sealed partial class MainWindow : Window
         // Any server failure is ignored. Local tokens and chat are always dropped afterwards.
         try { await AppState.Api.SignOutAsync(); } catch { /* offline / already revoked */ }
         TokenStore.Clear();
+        if (AppState.Chat is { } chat) await chat.DisposeAsync();
         AppState.Chat = null;
         RootFrame.Navigate(typeof(LoginPage));
     }
@@ -115,6 +127,9 @@ public sealed partial class MainWindow : Window
     /// so a single left-click on the tray icon re-shows the window.</summary>
     public System.Windows.Input.ICommand ShowWindowCommand { get; }
 
+    /// <summary>Bound from the tray menu's Quit item. The menu runs an item's Command, not its Click.</summary>
+    public System.Windows.Input.ICommand QuitCommand { get; }
+
     public void ShowFromTray()
     {
         H.NotifyIcon.WindowExtensions.Show(this);
@@ -126,9 +141,7 @@ public sealed partial class MainWindow : Window
     public void HideToTrayOnStartup() =>
         H.NotifyIcon.WindowExtensions.Hide(this);
 
-    private void TrayOpen_Click(object sender, RoutedEventArgs e) => ShowFromTray();
-
-    private void TrayQuit_Click(object sender, RoutedEventArgs e)
+    private void Quit()
     {
         // The flag must be set before Close. Otherwise OnClosing would cancel the close and hide
         // the window again.

@@ -41,7 +41,7 @@ public static class Ringer
         stream.Seek(0);
         _player = new MediaPlayer
         {
-            Source = MediaSource.CreateFromStream(stream, "audio/mpeg"),
+            Source = MediaSource.CreateFromStream(stream, "audio/wav"),
             IsLoopingEnabled = true,
             Volume = 1.0,
         };

@@ -29,13 +29,18 @@ public sealed partial class ShellPage : Page
         ConvList.ItemsSource = _convs;
         MsgList.ItemsSource = _messages;
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
     }
+
+    // The client the handlers were added to; sign-out may already have dropped it from AppState.
+    private RelayChatClient? _wiredChat;
 
     private async void OnLoaded(object? sender, RoutedEventArgs e)
     {
         // Wire live events.
         if (AppState.Chat is { } chat)
         {
+            _wiredChat = chat;
             chat.Message += OnMessage;
             chat.EncryptedMessage += OnEncryptedMessage;
             chat.IncomingCall += OnIncomingCall;
@@ -61,6 +66,24 @@ public sealed partial class ShellPage : Page
 
         AppState.Signal.EnsureRegisteredAsync();
         await RefreshConversationsAsync();
+    }
+
+    // A new ShellPage is built on each return from Settings, so this page's handlers come off here.
+    private void OnUnloaded(object? sender, RoutedEventArgs e)
+    {
+        if (_wiredChat is not { } chat) return;
+        _wiredChat = null;
+        chat.Message -= OnMessage;
+        chat.EncryptedMessage -= OnEncryptedMessage;
+        chat.IncomingCall -= OnIncomingCall;
+        chat.CallCancelled -= OnCallCancelled;
+        chat.MessageEdited -= OnMessageEdited;
+        chat.MessageDeleted -= OnMessageDeleted;
+        chat.Presence -= OnPresence;
+        chat.DeviceAdded -= OnDeviceAdded;
+        chat.SendRefused -= OnSendRefused;
+        chat.RekeyRequested -= OnRekeyRequested;
+        chat.CallDeclined -= OnCallDeclinedNotice;
     }
 
     // Apply local alias to conversation display.
@@ -412,6 +435,7 @@ public sealed partial class ShellPage : Page
         }
 
         CallButton.Visibility = Visibility.Visible;
+        VideoCallButton.Visibility = Visibility.Visible;
         ScrollToBottom();
         // The merged list, including freshly decrypted bodies, is written back so the next open
         // can find them in the cache.
