@@ -669,8 +669,7 @@ public sealed partial class ShellPage : Page
 
     private void OnRekeyRequested(RekeyRequested r)
     {
-        // A request from this very device is ignored; any other device gets this conversation's history.
-        if (r.FromUserId == AppState.Api.UserId && r.FromDeviceId == AppState.Signal.DeviceId()) return;
+        // Any other device gets this conversation's history; RekeyToDeviceAsync ignores a request from this one.
         _ = AppState.Signal.RekeyToDeviceAsync(r.ConversationId, r.FromUserId, r.FromDeviceId);
     }
 

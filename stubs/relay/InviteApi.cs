@@ -90,19 +90,17 @@ public static class InviteApi
 
                 var direct = state.Conversations.Values.FirstOrDefault(c => c.Kind == "Direct"
                     && c.Members.Count == 2 && c.Members.ContainsKey(me.Id) && c.Members.ContainsKey(i.FromUserId));
-                if (direct is not null)
+                var alreadyConnected = direct is not null;
+                if (direct is null)
                 {
-                    i.UseCount++;
-                    return Results.Json(new RedeemInviteResult(direct.Id, i.FromUserId, state.NameOf(i.FromUserId), true));
+                    if (!i.IsRedeemable) return RelayServer.Error(400, "That invitation has been used.");
+                    direct = new Conversation { Id = state.NextId(), Kind = "Direct" };
+                    direct.Members[i.FromUserId] = new Member { Role = "Member" };
+                    direct.Members[me.Id] = new Member { Role = "Member" };
+                    state.Conversations[direct.Id] = direct;
                 }
-                if (!i.IsRedeemable) return RelayServer.Error(400, "That invitation has been used.");
-
-                direct = new Conversation { Id = state.NextId(), Kind = "Direct" };
-                direct.Members[i.FromUserId] = new Member { Role = "Member" };
-                direct.Members[me.Id] = new Member { Role = "Member" };
-                state.Conversations[direct.Id] = direct;
                 i.UseCount++;
-                return Results.Json(new RedeemInviteResult(direct.Id, i.FromUserId, state.NameOf(i.FromUserId)));
+                return Results.Json(new RedeemInviteResult(direct.Id, i.FromUserId, state.NameOf(i.FromUserId), alreadyConnected));
             }
         });
     }
