@@ -760,9 +760,9 @@ public sealed partial class ShellPage : Page
         InputBox.Text = "";
         var convId = _activeConv.Value;
 
-        // End-to-end encryption is tried only for rooms the server can't read that have other
-        // members; if it yields no envelopes or the server rejects them, the text falls through to
-        // the plain send.
+        // End-to-end encryption is used for rooms the server can't read that have other members;
+        // if it yields no envelopes or the server rejects them, nothing is sent and the text goes
+        // back into the box.
         if (!_activeServerReadable && _activeMemberUserIds is { Count: > 0 })
         {
             var envelopes = await AppState.Signal.EncryptForThreadAsync(_activeMemberUserIds, text);
@@ -783,6 +783,9 @@ public sealed partial class ShellPage : Page
                     return;
                 }
             }
+            InputBox.Text = text;
+            OnSendRefused(new SendRefused("It couldn't be encrypted for everyone here, so it wasn't sent."));
+            return;
         }
         await AppState.Chat.SendMessageAsync(convId, text);
     }
