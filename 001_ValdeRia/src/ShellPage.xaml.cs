@@ -365,7 +365,8 @@ public sealed partial class ShellPage : Page
         }
 
         var detail = await AppState.Api.GetThreadAsync(id, AppState.Signal.DeviceId());
-        if (detail is null) return;
+        // Another conversation opened meanwhile owns the page; this late answer is dropped.
+        if (detail is null || _activeConv != id) return;
         _activeServerReadable = detail.ServerReadable;
         // Members exclude the current user and are de-duplicated, since this list is the recipient
         // set passed to EncryptForThreadAsync in SendAsync.
@@ -394,7 +395,7 @@ public sealed partial class ShellPage : Page
             try
             {
                 var p = await AppState.Api.GetPresenceAsync(firstOther);
-                if (p is not null)
+                if (p is not null && _activeConv == id)
                 {
                     var label = FormatPresence(p);
                     PresenceText.Text = label;
@@ -402,6 +403,7 @@ public sealed partial class ShellPage : Page
                 }
             }
             catch { }
+            if (_activeConv != id) return;
         }
 
         // Build cache map from the local cache — keyed by server message ID.
@@ -426,6 +428,7 @@ public sealed partial class ShellPage : Page
                     var plain = await AppState.Signal.DecryptAsync(
                         m.FromUserId, m.SenderDeviceId,
                         m.CiphertextType ?? 2, m.Ciphertext);
+                    if (_activeConv != id) return;
                     if (plain != null) m = m with { Body = plain };
                     else anyUndecryptable = true;
                 }
