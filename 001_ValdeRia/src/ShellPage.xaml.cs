@@ -482,7 +482,7 @@ public sealed partial class ShellPage : Page
         var newBody = (box.Text ?? "").Trim();
         if (newBody.Length == 0) return;
         try { await AppState.Chat.EditMessageAsync(msgId, newBody); }
-        catch { }
+        catch { await ShowFailureAsync("Edit not saved", "The message couldn't be changed. Try again."); }
     }
 
     private async void DeleteMessage_Click(object sender, RoutedEventArgs e)
@@ -500,7 +500,13 @@ public sealed partial class ShellPage : Page
         var result = await dlg.ShowAsync();
         if (result != ContentDialogResult.Primary) return;
         try { await AppState.Chat.DeleteMessageAsync(msgId); }
-        catch { }
+        catch { await ShowFailureAsync("Message not deleted", "The message couldn't be deleted. Try again."); }
+    }
+
+    private async Task ShowFailureAsync(string title, string text)
+    {
+        var dlg = new ContentDialog { Title = title, Content = text, CloseButtonText = "OK", XamlRoot = XamlRoot };
+        try { await dlg.ShowAsync(); } catch { }
     }
 
     private void OnMessageEdited(MessageEdited e) => DispatcherQueue.TryEnqueue(() =>
