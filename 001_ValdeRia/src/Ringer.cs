@@ -13,11 +13,15 @@ namespace ValdeRia;
 public static class Ringer
 {
     private static MediaPlayer? _player;
+    // Bumped by each Stop, so a start still fetching when it is stopped plays nothing.
+    private static int _ring;
+    private static IDisposable? _stream;
 
     public static async Task StartAsync(string? callerUserId)
     {
         // Any current ring is stopped first, so at most one looping player exists.
         Stop();
+        var ring = _ring;
         if (AppState.Api is null) return;
         // The default key is used when the caller id is null, has no alias, or the alias has an
         // empty ringtone key.
@@ -37,6 +41,7 @@ public static class Ringer
             writer.WriteBytes(bytes);
             await writer.StoreAsync();
         }
+        if (ring != _ring) { stream.Dispose(); return; }
         // The stream is rewound after writing so playback starts at the first byte.
         stream.Seek(0);
         _player = new MediaPlayer
@@ -45,20 +50,26 @@ public static class Ringer
             IsLoopingEnabled = true,
             Volume = 1.0,
         };
+        _stream = stream;
         _player.Play();
     }
 
     public static void Stop()
     {
+        _ring++;
         if (_player is null) return;
         try
         {
+            var source = _player.Source as IDisposable;
             _player.Pause();
             _player.Source = null;
             _player.Dispose();
+            source?.Dispose();
+            _stream?.Dispose();
         }
         catch { }
         // The player is cleared even if teardown throws, so the next StartAsync begins clean.
+        _stream = null;
         _player = null;
     }
 }
