@@ -44,8 +44,12 @@ public sealed partial class PhotoBubble : UserControl
         if (d is PhotoBubble b) _ = b.LoadAsync();
     }
 
+    // Bumped by each load, so a load that a newer one overtook leaves the bubble alone.
+    private int _load;
+
     private async Task LoadAsync()
     {
+        var load = ++_load;
         try
         {
             // With no photo, a non-positive id or no API, the bubble collapses. The image is also
@@ -57,6 +61,7 @@ public sealed partial class PhotoBubble : UserControl
                 return;
             }
             var bytes = await AppState.Api.GetMessagePhotoBytesAsync(MessageId);
+            if (load != _load) return;
             // A null result collapses the bubble without touching the current Source.
             if (bytes is null) { Visibility = Visibility.Collapsed; return; }
             Visibility = Visibility.Visible;
@@ -72,8 +77,12 @@ public sealed partial class PhotoBubble : UserControl
             ms.Seek(0);
             var bmp = new BitmapImage();
             await bmp.SetSourceAsync(ms);
-            Img.Source = bmp;
+            if (load == _load) Img.Source = bmp;
         }
-        catch { /* photo unavailable — leave the bubble as plain text */ }
+        catch
+        {
+            // Photo unavailable: the bubble collapses, leaving the message as plain text.
+            if (load == _load) Visibility = Visibility.Collapsed;
+        }
     }
 }
