@@ -197,9 +197,9 @@ public sealed class RelayApiClient
     public async Task<bool> UpdateProfilePhotoAsync(System.IO.Stream photo, string contentType,
         CancellationToken ct = default)
     {
-        using var form = new MultipartFormDataContent();
-        // The caller's stream is read during the post and is not disposed here. It remains owned
-        // by the caller.
+        // The caller's stream is read during the post and is not disposed here (disposing the form
+        // would dispose it), so a failed upload can be tried again with the same stream.
+        var form = new MultipartFormDataContent();
         var content = new StreamContent(photo);
         content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
         // The file name "avatar" is fixed, and the server receives the media type from

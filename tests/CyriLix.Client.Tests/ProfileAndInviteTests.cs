@@ -16,7 +16,9 @@ public class ProfileAndInviteTests
         Assert.True(await a.UpdateProfileAsync("Ann Lee", "Hi", "Bio", "Co", null, "https://ann.example"));
         Assert.False(await a.UpdateProfileAsync("  ", null, null, null, null, null));
         var photo = new byte[] { 0xFF, 0xD8, 0xFF, 9, 8, 7 };
-        Assert.True(await a.UpdateProfilePhotoAsync(new MemoryStream(photo), "image/jpeg"));
+        var staged = new MemoryStream(photo);
+        Assert.True(await a.UpdateProfilePhotoAsync(staged, "image/jpeg"));
+        Assert.True(staged.CanRead); // SettingsPage keeps the stream for a retry
 
         var own = await a.GetProfileAsync(a.UserId!);
         Assert.Equal(("Ann Lee", "Hi", "Bio", "Co", "", "https://ann.example"),
