@@ -194,9 +194,13 @@ public sealed partial class SettingsPage : Page
             // Position at the end.
             _pendingPhoto.Position = 0;
             photoOk = await AppState.Api.UpdateProfilePhotoAsync(_pendingPhoto, _pendingPhotoContentType);
-            _pendingPhoto.Dispose();
-            _pendingPhoto = null;
-            _pendingPhotoContentType = null;
+            // A failed upload keeps the photo staged, so the next Save tries it again.
+            if (photoOk)
+            {
+                _pendingPhoto.Dispose();
+                _pendingPhoto = null;
+                _pendingPhotoContentType = null;
+            }
 
             // Refresh the avatar to bust the cache.
             var uid = ProfileAvatar.UserId;
