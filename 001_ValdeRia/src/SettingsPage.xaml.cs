@@ -68,9 +68,13 @@ public sealed partial class SettingsPage : Page
                 }
             }
             // If the default key is not in the list, the first ringtone is selected so the combo
-            // is never left empty while items exist.
+            // is never left empty while items exist; it then counts as unchanged, so Save leaves
+            // the server's default alone until the user picks another.
             if (RingtoneCombo.SelectedIndex < 0 && list.Ringtones.Count > 0)
+            {
                 RingtoneCombo.SelectedIndex = 0;
+                _initialKey = list.Ringtones[0].Key;
+            }
         }
 
         StatusText.Text = "";
