@@ -106,11 +106,12 @@ public sealed partial class SettingsPage : Page
             _ => "application/octet-stream"
         };
 
-        var stream = await file.OpenReadAsync();
+        using var stream = await file.OpenReadAsync();
+        using var input = stream.AsStreamForRead();
         // The picked file is copied into memory so the staged photo stays readable after the
         // picker's stream is gone; Position is reset so the upload reads from the start.
         var ms = new MemoryStream();
-        await stream.AsStreamForRead().CopyToAsync(ms);
+        await input.CopyToAsync(ms);
         ms.Position = 0;
 
         // Picking again replaces the staged photo, disposing the earlier copy.
