@@ -19,6 +19,9 @@ public sealed partial class SettingsPage : Page
     private RingtoneList? _list;
     private string? _initialKey;
     private MediaPlayer? _preview;
+    // Bumped by each StopPreview, so a Play still fetching when it is stopped or clicked again
+    // plays nothing.
+    private int _previewRun;
     private Stream? _pendingPhoto;
     private string? _pendingPhotoContentType;
 
@@ -126,6 +129,7 @@ public sealed partial class SettingsPage : Page
     {
         // Any earlier preview is stopped first so only one MediaPlayer is ever held in _preview.
         StopPreview();
+        var run = _previewRun;
         var item = RingtoneCombo.SelectedItem as RingtoneInfo;
         if (item == null) return;
         if (item.IsSilent || string.IsNullOrEmpty(item.Key))
@@ -149,6 +153,7 @@ public sealed partial class SettingsPage : Page
             writer.WriteBytes(bytes);
             await writer.StoreAsync();
         }
+        if (run != _previewRun) { ms.Dispose(); return; }
         ms.Seek(0);
         _preview = new MediaPlayer
         {
@@ -169,6 +174,7 @@ public sealed partial class SettingsPage : Page
 
     private void StopPreview()
     {
+        _previewRun++;
         if (_preview == null) return;
         // Errors while tearing down the player are ignored so leaving the page or starting a new
         // preview is never blocked.
