@@ -17,11 +17,14 @@ public static class TokenStore
         // first.
         Clear();
         var vault = new PasswordVault();
-        // The split in Load caps at four parts, so a pipe inside the refresh token survives, but a
-        // pipe in the display name or email shifts every later field.
-        var username = $"{userId}|{displayName ?? ""}|{email ?? ""}|{refreshToken ?? ""}";
+        // The split in Load caps at four parts, so a pipe inside the refresh token survives; the
+        // display name and email are escaped so a pipe in them can't shift the later fields.
+        var username = $"{userId}|{Escape(displayName)}|{Escape(email)}|{refreshToken ?? ""}";
         vault.Add(new PasswordCredential(Resource, username, token));
     }
+
+    // Only '%' and '|' are escaped, which Uri.UnescapeDataString in Load turns back.
+    private static string Escape(string? field) => (field ?? "").Replace("%", "%25").Replace("|", "%7C");
 
     /// <summary>Reads a stored token, if any. Returns null if nothing's stored or it's unreadable.</summary>
     public static Saved? Load()
@@ -38,8 +41,8 @@ public static class TokenStore
             cred.RetrievePassword();
             var parts = cred.UserName.Split('|', 4);
             var userId = parts.Length > 0 ? parts[0] : "";
-            var displayName = parts.Length > 1 ? parts[1] : null;
-            var email = parts.Length > 2 ? parts[2] : null;
+            var displayName = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : null;
+            var email = parts.Length > 2 ? Uri.UnescapeDataString(parts[2]) : null;
             var refreshToken = parts.Length > 3 && !string.IsNullOrEmpty(parts[3]) ? parts[3] : null;
             // A missing user id or token counts as no session, so a partial entry never reaches
             // the caller.
