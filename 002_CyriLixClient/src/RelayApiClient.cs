@@ -118,6 +118,8 @@ public sealed class RelayApiClient
             TokensRefreshed?.Invoke(result.Token, result.RefreshToken);
             return true;
         }
+        // A request that fails or is cancelled says nothing of the session, so the tokens stay.
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { return false; }
         catch { ClearToken(); SessionExpired?.Invoke(); return false; }
     }
 

@@ -63,6 +63,10 @@ public class AccountTests
         api.TokensRefreshed += (t, r) => { lock (pairs) pairs.Add((t, r)); };
         api.SessionExpired += () => expired++;
 
+        // A refresh whose request is cancelled, as when briefly offline, keeps the session.
+        Assert.False(await api.TryRefreshAsync(new CancellationToken(canceled: true)));
+        Assert.Equal((0, oldRefresh), (expired, api.RefreshToken));
+
         await Task.Delay(1500);
         var calls = await Task.WhenAll(api.GetMeAsync(), api.GetMeAsync(), api.GetMeAsync());
 
