@@ -11,6 +11,8 @@ public sealed class RelayApiClient
     /// </summary>
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http;
+    // True when this client's own AuthRefreshHandler puts the current token on each request.
+    private readonly bool _handlerAddsToken;
 
     public RelayApiClient(RelayClientOptions options, HttpClient? http = null)
     {
@@ -26,6 +28,7 @@ public sealed class RelayApiClient
                 InnerHandler = new HttpClientHandler()
             };
             _http = new HttpClient(handler);
+            _handlerAddsToken = true;
         }
         else
         {
@@ -55,9 +58,10 @@ public sealed class RelayApiClient
         // A null refresh token leaves the stored one in place. Only a new, non-null value replaces
         // it.
         if (refreshToken is not null) RefreshToken = refreshToken;
-        // The header is set on DefaultRequestHeaders, so it applies to every later request on this
-        // HttpClient.
-        _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        // A supplied HttpClient gets the header on DefaultRequestHeaders, so it applies to every
+        // later request on it. The own handler reads Token per request instead, so the shared
+        // headers aren't changed under requests in flight when a refresh sets a new token.
+        if (!_handlerAddsToken) _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
     }
 
     public void ClearToken()
@@ -65,7 +69,7 @@ public sealed class RelayApiClient
         Token = null;
         UserId = null;
         RefreshToken = null;
-        _http.DefaultRequestHeaders.Authorization = null;
+        if (!_handlerAddsToken) _http.DefaultRequestHeaders.Authorization = null;
     }
 
     /// <summary>
