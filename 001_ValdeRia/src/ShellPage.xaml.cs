@@ -771,7 +771,7 @@ public sealed partial class ShellPage : Page
 
         // End-to-end encryption is used for rooms the server can't read that have other members;
         // if it yields no envelopes or the server rejects them, nothing is sent and the text goes
-        // back into the box.
+        // back into the box, unless another conversation has been opened meanwhile.
         if (!_activeServerReadable && _activeMemberUserIds is { Count: > 0 })
         {
             var envelopes = await AppState.Signal.EncryptForThreadAsync(_activeMemberUserIds, text);
@@ -786,13 +786,13 @@ public sealed partial class ShellPage : Page
                     var enc = new ChatMessage(result.Id, AppState.Api.UserId ?? "", "You", text,
                         result.SentAt, true, false, IsEncrypted: true);
                     AppState.Cache?.AppendMessage(convId, enc);
-                    _messages.Add(enc);
-                    ScrollToBottom();
+                    // Shown only if the user hasn't moved to another conversation meanwhile.
+                    if (_activeConv == convId) { _messages.Add(enc); ScrollToBottom(); }
                     await RefreshConversationsAsync();
                     return;
                 }
             }
-            InputBox.Text = text;
+            if (_activeConv == convId) InputBox.Text = text;
             OnSendRefused(new SendRefused("It couldn't be encrypted for everyone here, so it wasn't sent."));
             return;
         }
