@@ -36,18 +36,7 @@ public sealed partial class LoginPage : Page
                 return;
             }
 
-            TokenStore.Save(result.Token, result.UserId, result.DisplayName, result.Email, result.RefreshToken);
-            if (!result.AddressConfirmed)
-            {
-                // The session is saved; the verify screen finishes the confirmation.
-                Frame.Navigate(typeof(VerifyEmailPage), result.Email ?? email);
-                return;
-            }
-
-            AppState.Chat = new RelayChatClient(AppState.Options, result.Token);
-            await AppState.Chat.StartAsync();
-            AppState.OpenCacheFor(result.UserId);
-            Frame.Navigate(typeof(ShellPage));
+            await OpenSessionAsync(Frame, result, email);
         }
         catch (Exception ex)
         {
@@ -57,6 +46,27 @@ public sealed partial class LoginPage : Page
         {
             SetBusy(false);
         }
+    }
+
+    /// <summary>The way into the app after a sign-in or a sign-up (SignUpPage calls it too).</summary>
+    internal static async Task OpenSessionAsync(Frame frame, LoginResult result, string email)
+    {
+        // Saved before the confirmation check so an unconfirmed user still has a session on
+        // the verify screen.
+        TokenStore.Save(result.Token, result.UserId, result.DisplayName, result.Email, result.RefreshToken);
+        if (!result.AddressConfirmed)
+        {
+            // the session is saved; park them on the verify screen until they enter the code
+            frame.Navigate(typeof(VerifyEmailPage), result.Email ?? email);
+            return;
+        }
+
+        // The chat client and cache are set up only for confirmed addresses; the verify path
+        // skips them.
+        AppState.Chat = new RelayChatClient(AppState.Options, result.Token);
+        await AppState.Chat.StartAsync();
+        AppState.OpenCacheFor(result.UserId);
+        frame.Navigate(typeof(ShellPage));
     }
 
     private void OnSignUp(object sender, RoutedEventArgs e) => Frame.Navigate(typeof(SignUpPage));

@@ -42,22 +42,7 @@ public sealed partial class SignUpPage : Page
                 return;
             }
 
-            // Saved before the confirmation check so an unconfirmed user still has a session on
-            // the verify screen.
-            TokenStore.Save(result.Token, result.UserId, result.DisplayName, result.Email, result.RefreshToken);
-            if (!result.AddressConfirmed)
-            {
-                // the session is saved; park them on the verify screen until they enter the code
-                Frame.Navigate(typeof(VerifyEmailPage), result.Email ?? email);
-                return;
-            }
-
-            // The chat client and cache are set up only for confirmed addresses; the verify path
-            // skips them.
-            AppState.Chat = new RelayChatClient(AppState.Options, result.Token);
-            await AppState.Chat.StartAsync();
-            AppState.OpenCacheFor(result.UserId);
-            Frame.Navigate(typeof(ShellPage));
+            await LoginPage.OpenSessionAsync(Frame, result, email);
         }
         catch (Exception ex)
         {
