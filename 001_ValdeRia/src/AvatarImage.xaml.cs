@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.Storage.Streams;
 using Windows.UI;
 
 namespace ValdeRia;
@@ -68,13 +67,7 @@ public sealed partial class AvatarImage : UserControl
             var bytes = await AppState.Api.GetAvatarBytesAsync(userId);
             if (bytes is null || load != _load) return;
 
-            using var ms = new InMemoryRandomAccessStream();
-            using (var dw = new DataWriter(ms.GetOutputStreamAt(0)))
-            {
-                dw.WriteBytes(bytes);
-                await dw.StoreAsync();
-            }
-            ms.Seek(0);
+            using var ms = await Ui.ToStreamAsync(bytes);
             var bmp = new BitmapImage();
             await bmp.SetSourceAsync(ms);
             if (load != _load) return;

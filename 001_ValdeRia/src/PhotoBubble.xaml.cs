@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.Storage.Streams;
 
 namespace ValdeRia;
 
@@ -66,15 +65,7 @@ public sealed partial class PhotoBubble : UserControl
             if (bytes is null) { Visibility = Visibility.Collapsed; return; }
             Visibility = Visibility.Visible;
 
-            using var ms = new InMemoryRandomAccessStream();
-            using (var dw = new DataWriter(ms.GetOutputStreamAt(0)))
-            {
-                dw.WriteBytes(bytes);
-                await dw.StoreAsync();
-            }
-            // Writing leaves the position at the end. It is rewound so SetSourceAsync reads from
-            // the first byte.
-            ms.Seek(0);
+            using var ms = await Ui.ToStreamAsync(bytes);
             var bmp = new BitmapImage();
             await bmp.SetSourceAsync(ms);
             if (load == _load) Img.Source = bmp;

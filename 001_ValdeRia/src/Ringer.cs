@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using CyriLix.Client;
 using Windows.Media.Core;
 using Windows.Media.Playback;
-using Windows.Storage.Streams;
 
 namespace ValdeRia;
 
@@ -35,15 +34,8 @@ public static class Ringer
         var bytes = await AppState.Api.GetRingtoneBytesAsync(key);
         if (bytes is null || bytes.Length == 0) return;
 
-        var stream = new InMemoryRandomAccessStream();
-        using (var writer = new DataWriter(stream.GetOutputStreamAt(0)))
-        {
-            writer.WriteBytes(bytes);
-            await writer.StoreAsync();
-        }
+        var stream = await Ui.ToStreamAsync(bytes);
         if (ring != _ring) { stream.Dispose(); return; }
-        // The stream is rewound after writing so playback starts at the first byte.
-        stream.Seek(0);
         _player = new MediaPlayer
         {
             Source = MediaSource.CreateFromStream(stream, "audio/wav"),

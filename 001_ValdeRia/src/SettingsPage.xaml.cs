@@ -145,16 +145,9 @@ public sealed partial class SettingsPage : Page
             return;
         }
         // The audio is copied into an in-memory random-access stream because
-        // MediaSource.CreateFromStream takes a WinRT stream; the writer is disposed before seeking
-        // back to 0 so playback starts at the first byte.
-        var ms = new InMemoryRandomAccessStream();
-        using (var writer = new DataWriter(ms.GetOutputStreamAt(0)))
-        {
-            writer.WriteBytes(bytes);
-            await writer.StoreAsync();
-        }
+        // MediaSource.CreateFromStream takes a WinRT stream.
+        var ms = await Ui.ToStreamAsync(bytes);
         if (run != _previewRun) { ms.Dispose(); return; }
-        ms.Seek(0);
         _preview = new MediaPlayer
         {
             Source = MediaSource.CreateFromStream(ms, "audio/wav"),

@@ -4,11 +4,14 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 using System;
+using System.Threading.Tasks;
+using Windows.Storage.Streams;
 using Windows.UI;
 
 namespace ValdeRia;
 
-/// <summary>Small view-formatting helpers used by the XAML views and their x:Bind function bindings.</summary>
+/// <summary>Small view-formatting helpers used by the XAML views and their x:Bind function bindings,
+/// and the stream that their downloaded images and sounds are read from.</summary>
 public static class Ui
 {
     // Solid fills: resolved once, then reused.
@@ -67,4 +70,19 @@ public static class Ui
 
     /// <summary>Visible when the message has been edited.</summary>
     public static Visibility WhenEdited(DateTime? editedAtUtc) => editedAtUtc.HasValue ? Visibility.Visible : Visibility.Collapsed;
+
+    /// <summary>The bytes in an in-memory random-access stream, the WinRT stream that
+    /// BitmapImage.SetSourceAsync and MediaSource.CreateFromStream read. The caller disposes it.</summary>
+    public static async Task<InMemoryRandomAccessStream> ToStreamAsync(byte[] bytes)
+    {
+        var ms = new InMemoryRandomAccessStream();
+        // The writer is disposed before seeking back to 0, so reading starts at the first byte.
+        using (var writer = new DataWriter(ms.GetOutputStreamAt(0)))
+        {
+            writer.WriteBytes(bytes);
+            await writer.StoreAsync();
+        }
+        ms.Seek(0);
+        return ms;
+    }
 }
