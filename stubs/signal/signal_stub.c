@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native library cyrilix_signal_wasm (libsignal behind a C ABI), which is not
  * served anywhere. It is NOT the Signal protocol: no ratchet, no prekey use, no forward secrecy.
- * It exports the functions that 002_CyriLixClient/src/Signal/SignalNative.cs declares, so that the
+ * It exports the functions that CyriLix.Client/src/Signal/SignalNative.cs declares, so that the
  * client's encryption paths run here:
  *   - a client is an X25519 identity key pair, a registration id and a table of sessions
  *     (address -> the peer's identity public key);
