@@ -129,11 +129,11 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
-        _window = new MainWindow();
+        var main = new MainWindow();
+        _window = main;
 
-        var main = _window as MainWindow;
-        var dispatcher = main?.DispatcherQueue;
-        if (_showWindowEvent is not null && main is not null && dispatcher is not null)
+        var dispatcher = main.DispatcherQueue;
+        if (_showWindowEvent is not null && dispatcher is not null)
         {
             var listener = new Thread(() =>
             {
@@ -152,6 +152,6 @@ public partial class App : Application
         // is hidden to the tray.
         _window.Activate();
         if (StartMinimized)
-            (_window as MainWindow)?.HideToTrayOnStartup();
+            main.HideToTrayOnStartup();
     }
 }
